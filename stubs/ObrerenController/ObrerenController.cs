@@ -28,10 +28,10 @@ namespace ObrerenController
                         byte[] command = new byte[11];
                         while (ns.ReadAtLeast(command, 11, false) == 11)
                         {
-                            ushort crc = crc16calc.ComputeChecksum(command[1..8]);
+                            byte[] checksum = crc16calc.ComputeChecksumBytes(command[1..8]);
                             bool bAccepted = command[0] == 0x21 && command[10] == 0x0a
                                 && command[1] == ids[0] && command[2] == ids[1] && command[3] == ids[2]
-                                && command[8] == (byte)(crc & 0x00FF) && command[9] == (byte)(crc >> 8);
+                                && command[8] == checksum[1] && command[9] == checksum[0];
 
                             ns.Write(new byte[] { 0x21, command[1], command[2], command[3], (byte)(bAccepted ? 0xff : 0x00), 0x0a }, 0, 6);
                             Console.WriteLine("Trama seq " + command[7] + (bAccepted ? " aceptada." : " rechazada."));
