@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 // Arranca el sustituto de la controladora OBREREN (stubs/ObrerenController) con ids 1 2 3 en un puerto libre.
@@ -74,8 +75,25 @@ public class ProgramTests : IClassFixture<ControladoraFixture>
     [Fact]
     public void RespuestaRechazada()
     {
-        Assert.Equal("[ ERROR ] Comando de desactivar libre salida no se ha efectuado correctamente a la controladora OBREREN.\n",
-            Run("127.0.0.1", nPort.ToString(), "1", "2", "4"));
+        string error = "[ ERROR ] Comando de desactivar libre salida no se ha efectuado correctamente a la controladora OBREREN.\n";
+        Assert.Equal(error, Run("127.0.0.1", nPort.ToString(), "1", "2", "4"));
+
+        // Una controladora que rechaza la trama seq 1 y acepta la seq 2: el rechazo no se pierde.
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task controladora = Task.Run(() =>
+        {
+            using TcpClient tcpClient = listener.AcceptTcpClient();
+            NetworkStream ns = tcpClient.GetStream();
+            foreach (byte status in new byte[] { 0x00, 0xff })
+            {
+                ns.ReadExactly(new byte[11]);
+                ns.Write(new byte[] { 0x21, 1, 2, 3, status, 0x0a });
+            }
+        });
+        Assert.Equal(error, Run("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), "1", "2", "3"));
+        controladora.Wait();
+        listener.Stop();
     }
 
     [Fact]
