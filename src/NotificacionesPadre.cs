@@ -6,7 +6,7 @@ using System.Net.Sockets;
 public class CRC16calc
 {
     private ushort[] table = new ushort[256];
-    private const ushort poly = (ushort)0x1021;
+    private const ushort poly = 0x1021;
     private ushort initialValue = 0x0000;
 
 
@@ -157,7 +157,7 @@ namespace PrivoZa
             }
             catch (Exception ex)
             {
-                Console.WriteLine("[ ERROR ] " + ex.Message.ToString());
+                Console.WriteLine("[ ERROR ] " + ex.Message);
             }
         }
 
@@ -165,8 +165,7 @@ namespace PrivoZa
 
         static bool isValidArguments(string sIPAddress, int nPort, int nId1, int nId2, int nId3)
         {
-            IPAddress ip = null;
-            bool isValidIpAddress = IPAddress.TryParse(sIPAddress, out ip);
+            bool isValidIpAddress = IPAddress.TryParse(sIPAddress, out _);
 
             bool isValidPort = nPort > 0 && nPort <= 65535;
             bool isValidId1 = nId1 >= 0 && nId1 <= 255;
