@@ -112,7 +112,7 @@ namespace PrivoZa
 
                             
                             byte[] buffer = new byte[100];
-                            int read = ns.Read(buffer, 0, 100);
+                            int read = ns.Read(buffer, 0, buffer.Length);
 
                             if (read == 6 && (buffer[4] == 0xff || buffer[4] == 0xf9) && (seq == 1 || bResult == false))
                             {
