@@ -84,7 +84,7 @@ namespace PrivoZa
 
                     if (isValidArguments(sIPAddress, nPort, nId1, nId2, nId3))
                     {
-                        bool bResult = true;
+                        bool bError = true;
                         TcpClient tcpClient = new TcpClient();
                         tcpClient.Connect(sIPAddress, nPort);
                         NetworkStream ns = tcpClient.GetStream();
@@ -114,26 +114,26 @@ namespace PrivoZa
                             byte[] buffer = new byte[100];
                             int read = ns.Read(buffer, 0, buffer.Length);
 
-                            if (read == 6 && (buffer[4] == 0xff || buffer[4] == 0xf9) && (seq == 1 || bResult == false))
+                            if (read == 6 && (buffer[4] == 0xff || buffer[4] == 0xf9) && (seq == 1 || bError == false))
                             {
                                 if (seq == 1)                        
                                 {
-                                    bResult = false;
+                                    bError = false;
                                 }
                                 else
                                 {
-                                    bResult = false;
+                                    bError = false;
                                 }
                             }
                             else
                             {
-                                bResult = true;
+                                bError = true;
                             }
 
                             seq++;
                         }
                     
-                        if(bResult == false)
+                        if(bError == false)
                         {
                             Console.WriteLine("[ SUCCESS ] Comando de desactivar libre salida efectuado correctamente a la controladora OBREREN.");
                         }
